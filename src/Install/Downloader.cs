@@ -21,7 +21,7 @@ public sealed class Downloader(IReadOnlyDictionary<string, IReadOnlyList<MirrorE
     {
         var fileName = item.FileName;
         if (fileName.Length == 0)
-            throw new InvalidOperationException($"{item.Name} 没有下载地址");
+            throw new InvalidOperationException("没有下载地址");
 
         foreach (var (dir, kind) in new[] { (AppPaths.LocalPackageDir, "本地安装包"), (AppPaths.DownloadDir, "已下载的安装包") })
         {
@@ -59,7 +59,7 @@ public sealed class Downloader(IReadOnlyDictionary<string, IReadOnlyList<MirrorE
                 File.Delete(temp);
             }
         }
-        throw new InvalidOperationException($"{item.Name} 下载失败：{reason}");
+        throw new InvalidOperationException($"下载失败：{reason}");
     }
 
     /// <summary>

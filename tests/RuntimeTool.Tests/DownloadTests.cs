@@ -68,6 +68,8 @@ public sealed class DownloadTests
         Assert.Equal(InstallState.Failed, dead.State);
         Assert.Contains("404", dead.Message);
         Assert.Equal(InstallState.Installed, installed.State);
+        foreach (var plan in plans)
+            File.Delete(plan.PackagePath);
     }
 
     private static int FreePort()
