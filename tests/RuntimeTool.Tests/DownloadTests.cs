@@ -47,6 +47,7 @@ public sealed class DownloadTests
             Id = "R:app", Name = "App", Url = $"{host}/bad/app-{tag}.exe", Md5 = Md5("app"), Depend = $"dep-{tag}.msi"
         };
         var tool = new LibraryItem { Id = "R:tool", Name = "Tool", Url = $"{host}/gone/tool-{tag}.exe" };
+        var shipped = new LibraryItem { Id = "R:shipped", Name = "Shipped", Url = $"{host}/gone/shipped.exe" };
         var dead = new LibraryItem { Id = "R:dead", Name = "Dead", Url = $"{host}/dead-{tag}.exe" };
         var installed = new LibraryItem
         {
@@ -59,16 +60,17 @@ public sealed class DownloadTests
         };
         var queue = new InstallQueue(new Downloader(mirrors));
 
-        var plans = await queue.DownloadAllAsync([dep, app, tool, dead, installed], [dead, app, installed, tool], null,
+        var plans = await queue.DownloadAllAsync([dep, app, tool, shipped, dead, installed], [dead, app, installed, tool, shipped], null,
             CancellationToken.None);
 
-        Assert.Equal([dep, app, tool], plans.Select(p => p.Item));
-        Assert.Equal(["dep", "app", "tool"], plans.Select(p => File.ReadAllText(p.PackagePath)));
+        Assert.Equal([dep, app, tool, shipped], plans.Select(p => p.Item));
+        Assert.Equal(["dep", "app", "tool"], plans.Take(3).Select(p => File.ReadAllText(p.PackagePath)));
+        Assert.Equal(Path.Combine(AppPaths.LocalPackageDir, "shipped.exe"), plans[3].PackagePath);
         Assert.Equal(InstallState.Downloaded, app.State);
         Assert.Equal(InstallState.Failed, dead.State);
         Assert.Contains("404", dead.Message);
         Assert.Equal(InstallState.Installed, installed.State);
-        foreach (var plan in plans)
+        foreach (var plan in plans.Take(3))
             File.Delete(plan.PackagePath);
     }
 
