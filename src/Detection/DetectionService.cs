@@ -67,8 +67,8 @@ public sealed class DetectionService
                 // Overwrites any earlier state, including Failed and Succeeded, with just these
                 // two values.
                 item.State = IsInstalled(item, context)
-                    ? Models.InstallState.Installed
-                    : Models.InstallState.NotInstalled;
+                    ? InstallState.Installed
+                    : InstallState.NotInstalled;
                 progress?.Report(++completed);
             }
         }, cancellationToken);
