@@ -63,8 +63,7 @@ public static class ConfigLoader
 
             // Ids are "kind:name" and compared case-insensitively. Repeats get a suffix, so a
             // second Runtime:VC becomes "Runtime:VC#2". The name in the id is untrimmed.
-            var baseId = $"{kind}:{name}";
-            var id = baseId;
+            var id = $"{kind}:{name}";
             var suffix = 2;
             while (!seenIds.Add(id))
                 id = $"{kind}:{name}#{suffix++}";
