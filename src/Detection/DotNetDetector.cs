@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using RuntimeTool.Infrastructure;
 
 namespace RuntimeTool.Detection;
 
