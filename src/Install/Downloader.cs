@@ -100,6 +100,6 @@ public sealed class Downloader(IReadOnlyDictionary<string, IReadOnlyList<MirrorE
     {
         await using var stream = File.OpenRead(path);
         var hash = await MD5.HashDataAsync(stream, cancellationToken);
-        return string.Equals(Convert.ToHexString(hash), md5.Trim(), StringComparison.OrdinalIgnoreCase);
+        return string.Equals(Convert.ToHexString(hash), md5, StringComparison.OrdinalIgnoreCase);
     }
 }
